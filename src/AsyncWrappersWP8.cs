@@ -52,6 +52,19 @@ namespace PhotoBeamer
       }, request);
       return tcs.Task;
     }
+
+    /// <summary>
+    /// Completes with true once the handle is signalled, or with false after the time-out in
+    /// milliseconds, without blocking a thread while waiting.
+    /// </summary>
+    public static Task<bool> WaitOneAsync(this WaitHandle handle, int millisecondsTimeout)
+    {
+      var tcs = new TaskCompletionSource<bool>();
+      RegisteredWaitHandle registration = ThreadPool.RegisterWaitForSingleObject(handle,
+        (state, timedOut) => tcs.TrySetResult(!timedOut), null, millisecondsTimeout, true);
+      tcs.Task.ContinueWith(t => registration.Unregister(null));
+      return tcs.Task;
+    }
   }
 }
 

@@ -1,5 +1,3 @@
-using Microsoft.Phone.Tasks;
-using PhotoBeamer.Resources;
 using PhotoBeamer.Views;
 using PhotoBeamer.Views.ImageBrowser;
 using System;

@@ -154,7 +154,7 @@ namespace PhotoBeamer
         public Size HighestUploadableResolution()
         {
             Size size;
-            int maxSize = ImageViewer.ViewerBackend.GetScreenUploadSize();
+            int maxSize = Views.ImageViewer.ViewerBackend.GetScreenUploadSize();
 
             if (this.Width > maxSize || this.Height > maxSize)
                 size = CalculateScaledSize(maxSize, Width, Height);

@@ -1,5 +1,3 @@
-using PhotoBeamer.Models;
-using PhotoBeamer.Utilities;
 using SimpleJson;
 using System;
 using System.Collections.Generic;
@@ -21,7 +19,7 @@ namespace PhotoBeamer
 
         private static string GET_VERSION_INFO = "versions/";
 
-        private static string ROOT_URL = "https://www.image-share.example/";
+        private static string ROOT_URL = Environment.GetEnvironmentVariable("PHOTOBEAMER_IMAGE_SERVER") ?? "https://www.image-share.example/";
 
 
         public async Task<String> GetVersionInfoAsync(string appVersion)

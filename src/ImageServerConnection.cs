@@ -7,9 +7,6 @@ using System.Diagnostics;
 
 namespace PhotoBeamer
 {
-    public delegate void ImageItemEventHandler(object sender, ImageItemEventArgs args);
-    public delegate void ApplicationVersionEventHandler(object sender, ApplicationVersionEventArgs args);
-
     public class ImageServerConnection : IImageServerConnection
     {
         public event EventHandler Connected

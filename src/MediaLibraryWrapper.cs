@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
-using Microsoft.Devices;
-using Microsoft.Phone.Shell;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Media.PhoneExtensions;
 
@@ -470,6 +468,50 @@ namespace PhotoBeamer
 			#endregion
 
 			#endregion
+		}
+	}
+
+	/// <summary>
+	/// The phone's photo library behind IPictureLibrary.
+	/// </summary>
+	public class MediaLibraryPictureLibrary : IPictureLibrary
+	{
+		private readonly MediaLibrary m_MediaLibrary = new MediaLibrary();
+
+		public bool IsDisposed
+		{
+			get { return m_MediaLibrary.IsDisposed; }
+		}
+
+		public IPictureCollection Pictures
+		{
+			get { return new MediaLibraryPictureCollection(m_MediaLibrary.Pictures); }
+		}
+
+		public IPictureAlbum RootPictureAlbum
+		{
+			get { return new MediaLibraryPictureAlbum(m_MediaLibrary.RootPictureAlbum); }
+		}
+
+		public IPictureCollection SavedPictures
+		{
+			get { return new MediaLibraryPictureCollection(m_MediaLibrary.SavedPictures); }
+		}
+
+		public void Dispose()
+		{
+			m_MediaLibrary.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// Hands out a new library over the phone's photos each time.
+	/// </summary>
+	public class MediaLibraryPictureLibraryFactory : IPictureLibraryFactory
+	{
+		public IPictureLibrary CreatePictureLibrary()
+		{
+			return new MediaLibraryPictureLibrary();
 		}
 	}
 }

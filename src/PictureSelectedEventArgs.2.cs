@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework.Media;
-using PhotoBeamer.Buffer;
 using System;
 
 namespace PhotoBeamer

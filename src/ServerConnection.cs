@@ -1,7 +1,5 @@
 using Microsoft.Phone.Info;
-using Microsoft.Phone.Net.NetworkInformation;
 using Microsoft.Xna.Framework.Media;
-using PhotoBeamer.Shared;
 using System;
 using System.IO;
 using System.Net;
@@ -16,7 +14,7 @@ namespace PhotoBeamer {
         /// </summary>
         /// <remarks>Microsoft Docs reference: http://msdn.microsoft.com/en-us/library/bb270542(v=vs.95).aspx</remarks>
         /// <returns>The data from the server as a JSON string, or null if the request was cancelled. Caller is responsible for deserializing it into objects</returns>
-        public static async Task<string> httpRequestAsync(string url, string method, object data, string token, string nonce, string signature, CancellationToken cancellationToken, bool verbose = false) {
+        public static async Task<string> httpRequestAsync(string url, string method, object data = null, string token = null, string nonce = null, string signature = null, CancellationToken cancellationToken = default(CancellationToken), bool verbose = false) {
             HttpWebRequest rq = createRequest(url, method, data, token, nonce, signature);
             rq.Method = method;
             if (data is byte[]) {

@@ -4,9 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Threading;
-using PhotoBeamer.Utils;
 using System.IO;
-using PhotoBeamer.Models;
 using System.Threading.Tasks;
 
 namespace PhotoBeamer.Views.ImageBrowser {
@@ -139,6 +137,9 @@ namespace PhotoBeamer.Views.ImageBrowser {
                         if (index >= 0 && index < m_PictureCollection.Count) {
                             CacheElement element = Find(index);
                             if (element == null) {
+                                // The current picture is not decoded yet: the viewer shows that it
+                                // is busy until BitmapDecoded brings it.
+                                if (index == m_CurrentIndex && BitmapNotAvailable != null) BitmapNotAvailable(this, new BitmapEventArgs(index, null));
                                 try {
                                     DecodeBitmap(index);
                                     decoded = true;

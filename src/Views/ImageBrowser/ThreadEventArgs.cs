@@ -1,7 +1,5 @@
-using PhotoBeamer.Resources;
 using System;
 using Microsoft.Xna.Framework.Media;
-using System.Windows.Resources;
 using System.Windows;
 
 namespace PhotoBeamer.Views.ImageBrowser

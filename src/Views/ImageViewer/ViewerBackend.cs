@@ -673,7 +673,7 @@ namespace PhotoBeamer.Views.ImageViewer
         public static readonly int MEDIUM_UPLOAD_SIZE = 250;
         public static readonly int SMALL_UPLOAD_SIZE = 99;
 
-        private static string ROOT_URL = "https://node.sync-server.example";
+        private static string ROOT_URL = Environment.GetEnvironmentVariable("PHOTOBEAMER_NODE_SERVER") ?? "https://node.sync-server.example";
 
         private IPictureCollection m_PictureCollection;
         int m_PictureIndex;
