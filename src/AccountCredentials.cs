@@ -24,8 +24,12 @@ namespace PhotoBeamer
         /// Reads the account as the server answers it: {"id": …, "token": …, "secret": …}.
         /// </summary>
         public AccountCredentials(string accountJson)
+            : this((JsonObject)SimpleJson.SimpleJson.DeserializeObject(accountJson))
         {
-            JsonObject json = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(accountJson);
+        }
+
+        private AccountCredentials(JsonObject json)
+        {
             this.AccountID = Convert.ToString(json["id"]);
             this.Token = (string)json["token"];
             this.Secret = (string)json["secret"];
@@ -84,8 +88,9 @@ namespace PhotoBeamer
             {
                 return null;
             }
-            AccountCredentials credentials = new AccountCredentials(stored);
-            string imageSecret = (string)((JsonObject)SimpleJson.SimpleJson.DeserializeObject(stored))["imageSecret"];
+            JsonObject json = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(stored);
+            AccountCredentials credentials = new AccountCredentials(json);
+            string imageSecret = (string)json["imageSecret"];
             if (imageSecret != null)
             {
                 credentials.EncryptedImageSecret = Convert.FromBase64String(imageSecret);

@@ -26,19 +26,22 @@ namespace PhotoBeamer
         /// else AlbumSelected is raised for the caller to show it.
         /// </summary>
         public AlbumList(IPictureAlbum album, int albumsPerRow, int picturesPerRow, bool openAlbumsInPlace)
+            : this(albumsPerRow, picturesPerRow, openAlbumsInPlace)
         {
-            m_AlbumsPerRow = albumsPerRow;
-            m_PicturesPerRow = picturesPerRow;
-            m_OpenAlbumsInPlace = openAlbumsInPlace;
             ShowAlbum(album);
         }
 
         public AlbumList(IList<IPicture> pictures, int albumsPerRow, int picturesPerRow, bool openAlbumsInPlace)
+            : this(albumsPerRow, picturesPerRow, openAlbumsInPlace)
+        {
+            AddPictureRows(pictures);
+        }
+
+        private AlbumList(int albumsPerRow, int picturesPerRow, bool openAlbumsInPlace)
         {
             m_AlbumsPerRow = albumsPerRow;
             m_PicturesPerRow = picturesPerRow;
             m_OpenAlbumsInPlace = openAlbumsInPlace;
-            AddPictureRows(pictures);
         }
 
         /// <summary>

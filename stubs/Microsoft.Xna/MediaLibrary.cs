@@ -4,8 +4,8 @@
 // JPEG in it a picture. Albums and pictures are equal, and hash, by their path, so that libraries
 // made one after the other agree. Disposing only marks them: they stay readable.
 using System;
-using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using SkiaSharp;
@@ -262,73 +262,29 @@ namespace Microsoft.Xna.Framework.Media
         }
     }
 
-    public sealed class PictureCollection : IEnumerable<Picture>
+    public sealed class PictureCollection : ReadOnlyCollection<Picture>
     {
-        private readonly List<Picture> m_Pictures;
-
         internal PictureCollection(List<Picture> pictures)
+            : base(pictures)
         {
-            m_Pictures = pictures;
-        }
-
-        public int Count
-        {
-            get { return m_Pictures.Count; }
         }
 
         public bool IsDisposed
         {
             get { return false; }
-        }
-
-        public Picture this[int index]
-        {
-            get { return m_Pictures[index]; }
-        }
-
-        public IEnumerator<Picture> GetEnumerator()
-        {
-            return m_Pictures.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return m_Pictures.GetEnumerator();
         }
     }
 
-    public sealed class PictureAlbumCollection : IEnumerable<PictureAlbum>
+    public sealed class PictureAlbumCollection : ReadOnlyCollection<PictureAlbum>
     {
-        private readonly List<PictureAlbum> m_Albums;
-
         internal PictureAlbumCollection(List<PictureAlbum> albums)
+            : base(albums)
         {
-            m_Albums = albums;
-        }
-
-        public int Count
-        {
-            get { return m_Albums.Count; }
         }
 
         public bool IsDisposed
         {
             get { return false; }
-        }
-
-        public PictureAlbum this[int index]
-        {
-            get { return m_Albums[index]; }
-        }
-
-        public IEnumerator<PictureAlbum> GetEnumerator()
-        {
-            return m_Albums.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return m_Albums.GetEnumerator();
         }
     }
 }

@@ -1,9 +1,9 @@
 // Stand-in for System.IO.IsolatedStorage.IsolatedStorageSettings of Windows Phone 8: the app's
 // key/value settings. They are kept as JSON in a file of the app's isolated store, so that they
-// last between runs. Values are strings, numbers or booleans.
-using System.Collections.Generic;
+// last between runs. Values are strings, numbers or booleans, read and written by the SimpleJson
+// replacement.
 using System.IO;
-using System.Text.Json;
+using SimpleJson;
 
 namespace System.IO.IsolatedStorage
 {
@@ -11,7 +11,7 @@ namespace System.IO.IsolatedStorage
     {
         private const string FILE_NAME = "__ApplicationSettings.json";
         private static IsolatedStorageSettings s_ApplicationSettings;
-        private readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
+        private readonly JsonObject m_Values = new JsonObject();
 
         private IsolatedStorageSettings()
         {
@@ -21,13 +21,9 @@ namespace System.IO.IsolatedStorage
                 {
                     return;
                 }
-                using (Stream stream = store.OpenFile(FILE_NAME, FileMode.Open, FileAccess.Read))
-                using (JsonDocument document = JsonDocument.Parse(stream))
+                using (StreamReader reader = new StreamReader(store.OpenFile(FILE_NAME, FileMode.Open, FileAccess.Read)))
                 {
-                    foreach (JsonProperty property in document.RootElement.EnumerateObject())
-                    {
-                        m_Values[property.Name] = ToValue(property.Value);
-                    }
+                    m_Values = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(reader.ReadToEnd());
                 }
             }
         }
@@ -88,25 +84,10 @@ namespace System.IO.IsolatedStorage
             lock (m_Values)
             {
                 using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
-                using (Stream stream = store.OpenFile(FILE_NAME, FileMode.Create, FileAccess.Write))
+                using (StreamWriter writer = new StreamWriter(store.OpenFile(FILE_NAME, FileMode.Create, FileAccess.Write)))
                 {
-                    JsonSerializer.Serialize(stream, m_Values);
+                    writer.Write(m_Values.ToString());
                 }
-            }
-        }
-
-        private static object ToValue(JsonElement element)
-        {
-            switch (element.ValueKind)
-            {
-                case JsonValueKind.String: return element.GetString();
-                case JsonValueKind.True: return true;
-                case JsonValueKind.False: return false;
-                case JsonValueKind.Number:
-                    long l;
-                    if (element.TryGetInt64(out l)) return l;
-                    return element.GetDouble();
-                default: return null;
             }
         }
     }
