@@ -336,7 +336,9 @@ namespace PhotoBeamer
                     }
                 }
                 var newHighestResolution = this.HighestResolutionOnServerFor(imageItem);
-                var needToAddToMoment = (!IsImageIncludedInMoment(imageItem)) && (newHighestResolution.Width != 0 && newHighestResolution.Height != 0) && (continueAddingImages || imageItems.Contains(imageItem));
+                // As in AddImageItemsToActiveSessionAsync: while the moment was empty at the
+                // start, only the first item of this call is added.
+                var needToAddToMoment = (!IsImageIncludedInMoment(imageItem)) && (newHighestResolution.Width != 0 && newHighestResolution.Height != 0) && (continueAddingImages || imageItems.IndexOf(imageItem) == 0);
                 if (needToAddToMoment) {
                     lock (this) {
                         addedAsNewURLsToMoment.Add(imageItem);

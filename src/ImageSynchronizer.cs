@@ -291,14 +291,17 @@ namespace PhotoBeamer
                     if (!m_ImageItemChecksumsIncludedInActiveSession.Contains(imageItem.Checksum))
                     {
                         imageItemsToSynchronize.Add(imageItem);
-                        // The checksum is recorded before the server call. If that call throws,
-                        // the image is still treated as registered and is not sent again.
-                        m_ImageItemChecksumsIncludedInActiveSession.Add(imageItem.Checksum);
                     }
                 }
 
                 if (imageItemsToSynchronize.Count > 0)
+                {
                     await m_ServerConnection.SynchronizeImageItemsToActiveSessionAsync(imageItemsToSynchronize);
+                    // Recorded only after the server call succeeded, so an image whose
+                    // registration failed is sent again with a later request.
+                    foreach (ImageItem imageItem in imageItemsToSynchronize)
+                        m_ImageItemChecksumsIncludedInActiveSession.Add(imageItem.Checksum);
+                }
 
                 // Uses the full list, including images skipped above as already in the session.
                 if (addToMoment)
@@ -445,14 +448,16 @@ namespace PhotoBeamer
         /// </summary>
         private WriteableBitmap CreateWriteableBitmap(int width, int height)
         {
-            ManualResetEvent done = new ManualResetEvent(false);
             WriteableBitmap bitmap = null;
-            Deployment.Current.Dispatcher.BeginInvoke(() =>
+            using (ManualResetEvent done = new ManualResetEvent(false))
             {
-                bitmap = new WriteableBitmap(width, height);
-                done.Set();
-            });
-            done.WaitOne();
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                {
+                    bitmap = new WriteableBitmap(width, height);
+                    done.Set();
+                });
+                done.WaitOne();
+            }
 
             return bitmap;
         }
@@ -710,13 +715,14 @@ namespace PhotoBeamer
                             imageDataByImageItem.Add(enumerator.Current, imageData);
 
                             CancellationToken cancelToken = CancellationToken.None;
+                            CancellationTokenSource cancelTokenSource = new CancellationTokenSource();
                             lock (this)
                             {
                                 // A source is created even for non-cancellable uploads, so
                                 // CancelCurrentUploading always has one. It gets
                                 // CancellationToken.None, so cancelling does not reach that
                                 // upload. The one field is shared by all workers.
-                                m_CancelUploadTokenSource = new CancellationTokenSource();
+                                m_CancelUploadTokenSource = cancelTokenSource;
                                 if (cancellable)
                                 {
                                     cancelToken = m_CancelUploadTokenSource.Token;
@@ -726,8 +732,11 @@ namespace PhotoBeamer
                                 imageDataByImageItem, modifiedSize, addToMoment, cancelToken);
                             lock (this)
                             {
-                                m_CancelUploadTokenSource.Dispose();
-                                m_CancelUploadTokenSource = null;
+                                // Each worker disposes its own source; the field is cleared only
+                                // while it still holds that source, not another worker's.
+                                cancelTokenSource.Dispose();
+                                if (m_CancelUploadTokenSource == cancelTokenSource)
+                                    m_CancelUploadTokenSource = null;
                             }
                             // Lets the item fall out of the retry loop after a success.
                             preview = false;

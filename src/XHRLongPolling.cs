@@ -432,7 +432,9 @@ namespace PhotoBeamer
             }
             finally
             {
-                if (m_ConnectionState == SocketIOConnectionState.Closing)
+                // A lost link is closed here like a requested disconnect, so its state and the
+                // heartbeats stop too; Disconnected is raised once, with the error.
+                if (m_ConnectionState == SocketIOConnectionState.Closing || bInvokeDisconnected)
                 {
                     m_ConnectionState = SocketIOConnectionState.Closed;
 
@@ -449,9 +451,6 @@ namespace PhotoBeamer
 
                 }
             }
-
-            if (bInvokeDisconnected && Disconnected != null)
-                Disconnected(this, new NodeServerConnectedEventArgs(false, true));
         }
 
         /// <summary>
@@ -558,8 +557,8 @@ namespace PhotoBeamer
                                 var eventArgs = (JsonArray)jsonObj["args"];
                                 // Only the first argument is delivered, and it must be a JSON
                                 // object; anything else is caught as InvalidCastException and
-                                // ignored.
-                                var eventObj = (JsonObject)eventArgs[0];  // Assume one JSON object
+                                // ignored. An event without arguments is delivered with null.
+                                var eventObj = eventArgs.Count > 0 ? (JsonObject)eventArgs[0] : null;  // Assume one JSON object
                                 ReceivedEvent(this, new SocketIOMessageEventArgs(eventName, eventObj));
                             }
                             break;

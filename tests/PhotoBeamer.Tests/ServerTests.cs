@@ -206,6 +206,42 @@ namespace PhotoBeamer.Tests
             }
         }
 
+        private static ImageItem Item(string name)
+        {
+            return new ImageItem(new MockPicture(null, DateTime.Now, 64, 48, name, new MemoryStream(TestPictures.Jpeg(64, 48, RED)), null));
+        }
+
+        [Fact]
+        public async Task AnEmptyMomentTakesTheFirstUploadOfACallAndTwoWorkersUploadSideBySide()
+        {
+            using (ServerRun server = new ServerRun())
+            {
+                new App();
+                ImageServerConnection connection = new ImageServerConnection(new ImageServerAPI());
+                await connection.ConnectAsync("1.0.0.0");
+                List<ImageItem> items = new List<ImageItem> { Item("a.jpg"), Item("b.jpg") };
+                await connection.SynchronizeImageItemsToActiveSessionAsync(items);
+                Dictionary<ImageItem, byte[]> data = items.ToDictionary(item => item, item => TestPictures.Jpeg(64, 48, RED));
+                await connection.UploadImageURLsAsync(items, data, new System.Windows.Size(64, 48), true, CancellationToken.None);
+                Assert.Contains("moment " + connection.MomentId + " holds 1 images", server.Lines);
+
+                // A reconnect starts a second worker; both are held inside their upload until the
+                // other one is there too.
+                ImageSynchronizer synchronizer = new ImageSynchronizer(new ImageServerConnection(new ImageServerAPI()));
+                await synchronizer.ConnectAsync("1.0.0.0");
+                await synchronizer.ConnectAsync("1.0.0.0");
+                CountdownEvent bothUploading = new CountdownEvent(2);
+                synchronizer.ImageItemUpdated += (sender, e) => { bothUploading.Signal(); bothUploading.Wait(20000); };
+                List<ImageItemErrorEventArgs> failed = new List<ImageItemErrorEventArgs>();
+                synchronizer.ImageItemUploadFailed += (sender, e) => { lock (failed) failed.Add(e); };
+                List<ImageItem> pair = new List<ImageItem> { Item("c.jpg"), Item("d.jpg") };
+                synchronizer.Synchronize(new List<SynchronizeRequest> { new SynchronizeRequest(new SynchronizeRequest.Properties(1, 960, 960, false, true), new List<ImageItem>(pair)) });
+                Assert.True(TestPictures.WaitFor(() => pair.All(item => item.HighestResolution.Width == 64), 30));
+                lock (failed) Assert.Empty(failed);
+                synchronizer.Shutdown();
+            }
+        }
+
         [Fact]
         public async Task AnUploadTheServerHasCountsAsUploadedAndAWrongSignatureMakesANewAccount()
         {

@@ -22,6 +22,7 @@ namespace PhotoBeamer.Tests
             public string Handshake = "sid42:60:60:websocket,xhr-polling";
             public readonly BlockingCollection<string> Polls = new BlockingCollection<string>();
             public readonly BlockingCollection<string> Posts = new BlockingCollection<string>();
+            public const string NetworkDown = "(network down)";
 
             public Task<string> Request(string url, string method, object data, string token, string nonce, string signature, CancellationToken cancellationToken, bool verbose)
             {
@@ -36,7 +37,9 @@ namespace PhotoBeamer.Tests
                 return Task.Run(() =>
                 {
                     string answer;
-                    return Polls.TryTake(out answer, 2000) ? answer : "8::";
+                    if (!Polls.TryTake(out answer, 2000)) return "8::";
+                    if (answer == NetworkDown) throw new System.Net.WebException("down", System.Net.WebExceptionStatus.ConnectFailure);
+                    return answer;
                 });
             }
 
@@ -65,11 +68,15 @@ namespace PhotoBeamer.Tests
             await link.ConnectAsync(5000);
             Assert.Equal(SocketIOConnectionState.Open, link.State);
 
+            // An event without arguments comes with no data and the link goes on.
+            server.Polls.Add("5:::{\"name\":\"ready\",\"args\":[]}");
             string eventPacket = "5:::{\"name\":\"shown\",\"args\":[{\"imageId\":\"7\"}]}";
             server.Polls.Add(D + "3" + D + "2::" + D + eventPacket.Length + D + eventPacket);
-            Assert.True(TestPictures.WaitFor(() => { lock (received) return received.Count == 1; }, 5));
-            Assert.Equal("shown", received[0].EventName);
-            Assert.Equal("7", ((JsonObject)received[0].Data)["imageId"]);
+            Assert.True(TestPictures.WaitFor(() => { lock (received) return received.Count == 2; }, 5));
+            Assert.Equal("ready", received[0].EventName);
+            Assert.Null(received[0].Data);
+            Assert.Equal("shown", received[1].EventName);
+            Assert.Equal("7", ((JsonObject)received[1].Data)["imageId"]);
 
             await link.SendEvent("changeTheme", new object[] { new JsonObject { { "filterName", "sepia" } } });
             Assert.Equal("5:::{\"name\":\"changeTheme\",\"args\":[{\"filterName\":\"sepia\"}]}", server.NextPostOtherThanHeartbeat());
@@ -81,7 +88,7 @@ namespace PhotoBeamer.Tests
         }
 
         [Fact]
-        public async Task MalformedHandshakesAndAMissingConnectPacketFailTheConnect()
+        public async Task MalformedHandshakesAndAMissingConnectPacketFailTheConnectAndALostPollClosesTheLink()
         {
             foreach (string handshake in new[] { "sid42", "sid42:x:60:xhr-polling", "sid42:60:60:websocket", ":60:60:xhr-polling" })
             {
@@ -96,6 +103,17 @@ namespace PhotoBeamer.Tests
             XHRLongPolling refused = new XHRLongPolling("http://node", noConnect.Request);
             SocketIOException e = await Assert.ThrowsAsync<SocketIOException>(() => refused.ConnectAsync(1000));
             Assert.Equal("Failed to establish socket.io connection", e.Message);
+
+            FakeNodeServer lost = new FakeNodeServer();
+            lost.Polls.Add("1::");
+            XHRLongPolling lostLink = new XHRLongPolling("http://node", lost.Request);
+            int disconnects = 0;
+            lostLink.Disconnected += (sender, args) => Interlocked.Increment(ref disconnects);
+            await lostLink.ConnectAsync(5000);
+            lost.Polls.Add(FakeNodeServer.NetworkDown);
+            Assert.True(TestPictures.WaitFor(() => lostLink.State == SocketIOConnectionState.Closed, 5));
+            Thread.Sleep(200);
+            Assert.Equal(1, disconnects);
         }
 
         [Fact]
