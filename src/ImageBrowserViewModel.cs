@@ -164,9 +164,10 @@ namespace PhotoBeamer
 
 			m_PictureIndex = pictureIndex;
 
-	        UpdateImages();
-
+            // The slots are filled for an unturned ring, so later swipes refill the right slot.
             m_DeltaPos = 0;
+
+	        UpdateImages();
 		}
 
         public async Task<bool> StartSession(String sessionId)

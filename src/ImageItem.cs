@@ -201,13 +201,17 @@ namespace PhotoBeamer
 
         /// <summary>
         /// Reads the whole stream into one buffer sized by stream.Length, starting from position 0
-        /// whatever the current position is.
+        /// whatever the current position is. A read may bring fewer bytes than asked, so it reads
+        /// on until the buffer is full or the stream ends.
         /// </summary>
         private async Task<byte[]> GetData(Stream stream)
         {
             byte[] buffer = new byte[stream.Length];
             stream.Seek(0, SeekOrigin.Begin);
-            await stream.ReadAsync(buffer, 0, (int)stream.Length);
+            int read = 0;
+            int count;
+            while (read < buffer.Length && (count = await stream.ReadAsync(buffer, read, buffer.Length - read)) > 0)
+                read += count;
             return buffer;
         }
 

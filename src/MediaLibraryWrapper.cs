@@ -72,7 +72,8 @@ namespace PhotoBeamer
 
 		public IPictureAlbum Parent
 		{
-			get { return new MediaLibraryPictureAlbum(m_PictureAlbum.Parent); }
+			// The root album has no parent.
+			get { return m_PictureAlbum.Parent == null ? null : new MediaLibraryPictureAlbum(m_PictureAlbum.Parent); }
 		}
 
 		public IPictureCollection Pictures

@@ -85,12 +85,11 @@ namespace PhotoBeamer
         }
 
         /// <summary>
-        /// The code is put into the query string as is, with no escaping, so '&amp;' or '#' in it
-        /// would change how the page reads its parameters.
+        /// The code is escaped, so '&amp;' or '#' in it reach the page as part of beamer_uri.
         /// </summary>
         public static void NavigateToImageBrowserAfterScan(string qrCode)
         {
-            NavigateToURL(String.Format(URL_IMAGEBROWSER_AFTER_BEAMING, qrCode));
+            NavigateToURL(String.Format(URL_IMAGEBROWSER_AFTER_BEAMING, Uri.EscapeDataString(qrCode)));
         }
 
         /// <summary>

@@ -56,6 +56,7 @@ namespace PhotoBeamer
         {
             this.m_AlbumList = new AlbumList(pictureAlbum, albumsPerRow, picturesPerRow, true);
             m_AlbumList.PictureSelected += new PictureSelectedEventHandler(AlbumList_PictureSelected);
+            m_AlbumList.AlbumSelected += new AlbumSelectedEventHandler(AlbumList_AlbumSelected);
             this.NotifyPropertyChanged("AlbumListbox");
         }
 
@@ -72,6 +73,7 @@ namespace PhotoBeamer
         {
             m_AlbumList = new AlbumList(pictureAlbum, albumsPerRow, picturesPerRow, true);
             m_AlbumList.PictureSelected += new PictureSelectedEventHandler(AlbumList_PictureSelected);
+            m_AlbumList.AlbumSelected += new AlbumSelectedEventHandler(AlbumList_AlbumSelected);
             this.NotifyPropertyChanged("AlbumListbox");
         }
 

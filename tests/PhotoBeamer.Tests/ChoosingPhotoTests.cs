@@ -35,6 +35,7 @@ namespace PhotoBeamer.Tests
             {
                 root = library.RootPictureAlbum;
             }
+            Assert.Null(root.Parent);
             var viewModel = new SelectPictureFromAlbumsViewModel(root, 2, 4);
             PictureSelectedEventArgs chosen = null;
             viewModel.PictureSelected += (sender, e) => chosen = e;

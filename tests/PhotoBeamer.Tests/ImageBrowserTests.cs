@@ -1,6 +1,11 @@
+using System;
+using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Media.Imaging;
 using Microsoft.Phone.Controls;
+using PhotoBeamer.Views.ImageBrowser;
 using Xunit;
 
 namespace PhotoBeamer.Tests
@@ -44,6 +49,48 @@ namespace PhotoBeamer.Tests
                 viewModel.ShutDown().Wait();
                 app.ShutdownConnections(true);
             }
+        }
+
+        private static int Width(System.Windows.Controls.Image image)
+        {
+            WriteableBitmap bitmap = image.Source as WriteableBitmap;
+            return bitmap != null ? bitmap.PixelWidth : 0;
+        }
+
+        [Fact]
+        public async Task ACollectionSetAfterASwipeFillsTheRightSlotsAndShutDownWaitsForTheDecoder()
+        {
+            App app = new App();
+            app.StartSyncing();
+            MockPictureCollection pictures = new MockPictureCollection();
+            foreach (int width in new[] { 40, 50, 60 })
+                pictures.Add(new MockPicture(null, DateTime.Now, width, 30, width + ".jpg", new MemoryStream(TestPictures.Jpeg(width, 30, unchecked((int)0xFF808080))), null));
+            app.ViewerBackend.Pictures = pictures;
+
+            ImageBrowserViewModel viewModel = new ImageBrowserViewModel();
+            viewModel.PropertyChanged += (sender, e) => { };
+            viewModel.SetPictureCollection(pictures, 1);
+            viewModel.ImageGoRight();
+            viewModel.SetPictureCollection(pictures, 1);
+            try
+            {
+                // With no swipe since, B is the current slot, and after a swipe to the left C is.
+                Assert.True(TestPictures.WaitFor(() => Width(viewModel.ImageB) == 50, 20));
+                viewModel.ImageGoLeft();
+                Assert.True(TestPictures.WaitFor(() => Width(viewModel.ImageC) == 60, 20));
+            }
+            finally
+            {
+                await viewModel.ShutDown();
+                app.ShutdownConnections(true);
+            }
+
+            BitmapProvider provider = new BitmapProvider(3);
+            bool decoderFinished = false;
+            provider.ThreadFinished += (sender, e) => { if (Thread.CurrentThread.Name == "DecodeThread") decoderFinished = true; };
+            provider.StartThreads();
+            await provider.ShutDown();
+            Assert.True(decoderFinished);
         }
     }
 }

@@ -93,6 +93,12 @@ namespace PhotoBeamer.Tests
                 Assert.True(second.Connected.WaitOne(30000));
                 Assert.Equal(accountId, AccountCredentials.GetFromStorage().AccountID);
                 Assert.Single(server.Lines, l => l.EndsWith(" created") && l.StartsWith("account "));
+
+                // A session started after the connections were closed opens them again.
+                second.App.ShutdownConnections();
+                second.Connected.Reset();
+                Assert.False(second.Backend.StartSession("screen-1").Result);
+                Assert.True(second.Connected.WaitOne(30000));
                 second.App.ShutdownConnections(true);
             }
 

@@ -58,7 +58,8 @@ namespace PhotoBeamer.Views.ImageBrowser {
             m_BoundingBox = App.GetScreenSize();
 
             for (int i = 0; i < WORKER_THREAD_COUNT; i++) {
-                m_ThreadFinishedEvents[i] = new ManualResetEvent(true);
+                // Unset until a started thread finishes, so ShutDown waits for the threads.
+                m_ThreadFinishedEvents[i] = new ManualResetEvent(false);
             }
         }
 
@@ -177,20 +178,24 @@ namespace PhotoBeamer.Views.ImageBrowser {
                 // Pruning only happens once the list holds more than m_CacheSize entries. At most
                 // one out-of-window element is removed per second, walking from the oldest end
                 // because new elements are added at the front.
-                if (m_ImageList.Count > m_CacheSize) {
-                    var current = m_ImageList.Last;
-                    while (current != null) {
-                        var currentValue = current.Value;
-                        // The window is m_CurrentIndex plus or minus m_CacheSize / 2. With a cache
-                        // size of 5 and a current index of 10, indices 8 through 12 are kept.
-                        var maxCacheIndex = m_CacheSize / 2;
-                        var maxIndex = m_CurrentIndex + maxCacheIndex;
-                        var minIndex = m_CurrentIndex - maxCacheIndex;
-                        if (currentValue.Index > maxIndex || currentValue.Index < minIndex) {
-                            Remove(currentValue);
-                            break;
+                // The walk holds the list lock, as the decode thread does when it adds.
+                lock (m_ListLock) {
+                    if (m_ImageList.Count > m_CacheSize) {
+                        var current = m_ImageList.Last;
+                        while (current != null) {
+                            var currentValue = current.Value;
+                            // The window is m_CurrentIndex plus or minus m_CacheSize / 2. With a
+                            // cache size of 5 and a current index of 10, indices 8 through 12 are
+                            // kept.
+                            var maxCacheIndex = m_CacheSize / 2;
+                            var maxIndex = m_CurrentIndex + maxCacheIndex;
+                            var minIndex = m_CurrentIndex - maxCacheIndex;
+                            if (currentValue.Index > maxIndex || currentValue.Index < minIndex) {
+                                Remove(currentValue);
+                                break;
+                            }
+                            current = current.Previous;
                         }
-                        current = current.Previous;
                     }
                 }
                 Thread.Sleep(1000);

@@ -255,6 +255,11 @@ namespace PhotoBeamer.Views.ImageViewer
 
         public async Task<bool> StartSession(string data)
         {
+            if (m_ImageServerConnection == null)
+            {
+                ReInitialize();
+            }
+
             if (await m_ImageServerConnection.GrantSessionAsync(data, m_encryptImages))
             {
                 // Runs without being awaited, so the node connect starts before the client size is
@@ -624,9 +629,11 @@ namespace PhotoBeamer.Views.ImageViewer
                 m_Synchronizer.ConnectFailed -= Synchronizer_ConnectFailed;
                 m_Synchronizer.ImageItemUpdated -= Synchronizer_ImageItemUpdated;
                 m_Synchronizer.SynchronizationError -= Synchronizer_SynchronizationError;
+                m_Synchronizer.ImageItemUploadFailed -= Synchronizer_ImageItemUploadFailed;
             }
             if (m_ImageServerConnection != null)
             {
+                m_ImageServerConnection.ImageServerAppVersionInfo -= ImageServerConnection_ImageServerAppVersionInfo;
                 m_ImageServerConnection.Disconnect();
                 m_ImageServerConnection = null;
             }

@@ -32,9 +32,9 @@ namespace PhotoBeamer.Views
 
         private void Accept_Tap(object sender, GestureEventArgs e)
         {
-            // Add throws if the key already exists, so this handler relies on accepting only once
-            // per install; the stored value is empty because only the key's presence is used.
-            System.IO.IsolatedStorage.IsolatedStorageSettings.ApplicationSettings.Add(ACCEPTED_WELCOME, "");
+            // Set, not added, so accepting again (Back to this page, or a double tap) keeps the
+            // key; the stored value is empty because only the key's presence is used.
+            System.IO.IsolatedStorage.IsolatedStorageSettings.ApplicationSettings[ACCEPTED_WELCOME] = "";
             // Saving at once keeps the acceptance if the app is closed before its normal settings
             // save.
             System.IO.IsolatedStorage.IsolatedStorageSettings.ApplicationSettings.Save();

@@ -88,19 +88,19 @@ namespace PhotoBeamer {
         }
 
         /// <summary>
-        /// Back is cancelled only inside a sub-album, but the backward transition and GoBack run in
-        /// either case, even while the page is being left.
+        /// Back is cancelled only inside a sub-album, where the backward transition and GoBack run;
+        /// at the top album the page is left as it is.
         /// </summary>
         protected override void OnBackKeyPress(System.ComponentModel.CancelEventArgs e) {
             base.OnBackKeyPress(e);
 
             if (m_ViewModel.IsSubAlbum) {
                 e.Cancel = true;
-            }
 
-            PerformTransition(delegate() {
-                m_ViewModel.GoBack();
-            }, true);
+                PerformTransition(delegate() {
+                    m_ViewModel.GoBack();
+                }, true);
+            }
         }
 
         private void Image_Tap(object sender, System.Windows.Input.GestureEventArgs e) {

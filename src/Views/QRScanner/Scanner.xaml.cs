@@ -122,43 +122,52 @@ namespace PhotoBeamer.Views.QRScanner
                 m_Initializing = true;
             }
 
-            if (PhotoCaptureDevice.AvailableSensorLocations.Contains(CameraSensorLocation.Back) || PhotoCaptureDevice.AvailableSensorLocations.Contains(CameraSensorLocation.Front))
+            try
             {
-                if (PhotoCaptureDevice.AvailableSensorLocations.Contains(CameraSensorLocation.Back))
+                if (PhotoCaptureDevice.AvailableSensorLocations.Contains(CameraSensorLocation.Back) || PhotoCaptureDevice.AvailableSensorLocations.Contains(CameraSensorLocation.Front))
                 {
-                    IReadOnlyList<Windows.Foundation.Size> resolutions = PhotoCaptureDevice.GetAvailableCaptureResolutions(CameraSensorLocation.Back);
-                    int count = resolutions.Count;
-                    // The last resolution in the back camera's list is used; the front camera uses
-                    // the first.
-                    Windows.Foundation.Size resolution = resolutions[count - 1];
-                    this.m_CaptureDevice = await PhotoCaptureDevice.OpenAsync(CameraSensorLocation.Back, resolution);
-                }
-                else
-                {
-                    IReadOnlyList<Windows.Foundation.Size> resolutions = PhotoCaptureDevice.GetAvailableCaptureResolutions(CameraSensorLocation.Front);
-                    Windows.Foundation.Size resolution = resolutions[0];
-                    this.m_CaptureDevice = await PhotoCaptureDevice.OpenAsync(CameraSensorLocation.Front, resolution);
-                }
-
-                // If OpenAsync yields null, m_Initializing stays true, so later calls return early
-                // and leaving the page stays cancelled.
-                lock (m_CameraLock)
-                {
-                    if (this.m_CaptureDevice != null)
+                    if (PhotoCaptureDevice.AvailableSensorLocations.Contains(CameraSensorLocation.Back))
                     {
-                        this.m_Initializing = false;
-                        try
+                        IReadOnlyList<Windows.Foundation.Size> resolutions = PhotoCaptureDevice.GetAvailableCaptureResolutions(CameraSensorLocation.Back);
+                        int count = resolutions.Count;
+                        // The last resolution in the back camera's list is used; the front camera uses
+                        // the first.
+                        Windows.Foundation.Size resolution = resolutions[count - 1];
+                        this.m_CaptureDevice = await PhotoCaptureDevice.OpenAsync(CameraSensorLocation.Back, resolution);
+                    }
+                    else
+                    {
+                        IReadOnlyList<Windows.Foundation.Size> resolutions = PhotoCaptureDevice.GetAvailableCaptureResolutions(CameraSensorLocation.Front);
+                        Windows.Foundation.Size resolution = resolutions[0];
+                        this.m_CaptureDevice = await PhotoCaptureDevice.OpenAsync(CameraSensorLocation.Front, resolution);
+                    }
+
+                    lock (m_CameraLock)
+                    {
+                        if (this.m_CaptureDevice != null)
                         {
-                            // Video stabilisation is set by its raw property id; the device may
-                            // reject it, and scanning works without it.
-                            Guid VideoStabilizationEnabled = new Guid("A167923A-8A7C-4A39-9E2C-2F9A62F20CC5"); // not in C# wrapper
-                            this.m_CaptureDevice.SetProperty(VideoStabilizationEnabled, 1);
-                        }
-                        catch (Exception)
-                        {
-                            // do nothing on failure, was an optional
+                            try
+                            {
+                                // Video stabilisation is set by its raw property id; the device may
+                                // reject it, and scanning works without it.
+                                Guid VideoStabilizationEnabled = new Guid("A167923A-8A7C-4A39-9E2C-2F9A62F20CC5"); // not in C# wrapper
+                                this.m_CaptureDevice.SetProperty(VideoStabilizationEnabled, 1);
+                            }
+                            catch (Exception)
+                            {
+                                // do nothing on failure, was an optional
+                            }
                         }
                     }
+                }
+            }
+            finally
+            {
+                // Cleared whatever the open gave (a device, null, an error, or no camera at
+                // all), so leaving the page is cancelled only while the camera is opening.
+                lock (m_CameraLock)
+                {
+                    m_Initializing = false;
                 }
             }
             return;
