@@ -256,7 +256,7 @@ namespace PhotoBeamer.Tests
                 new App();
                 ImageServerAPI api = new ImageServerAPI();
                 AccountCredentials account = await api.GetAccountAsync(null);
-                ImageItem item = new ImageItem(new MockPicture(null, DateTime.Now, 64, 48, "x.jpg", new MemoryStream(TestPictures.Jpeg(64, 48, RED)), null));
+                ImageItem item = Item("x.jpg");
                 await api.CreateImagesAsync(account, new List<ImageItem> { item });
                 byte[] data = TestPictures.Jpeg(64, 48, RED);
                 Assert.Equal(UploadResult.IMAGE_UPLOADED_OK, await api.UploadImageAsync(account, item.ID, new System.Windows.Size(64, 48), data, CancellationToken.None, true));
