@@ -492,11 +492,9 @@ namespace PhotoBeamer
                 if (item.Orientation != 0)
                 {
                     WriteableBitmap destinationBitmap = CreateWriteableBitmap(width, height);
-                    int[] destinationPixels = tempBitmap.Pixels;
-                    int[] sourcePixels = destinationBitmap.Pixels;
-                    // The rotator takes the destination first. It gets destinationBitmap's pixels
-                    // as destination and tempBitmap's pixels as source.
-                    RotatePixelData(sourcePixels, tempBitmap.PixelWidth, tempBitmap.PixelHeight, destinationPixels, item.Orientation);
+                    int[] sourcePixels = tempBitmap.Pixels;
+                    int[] destinationPixels = destinationBitmap.Pixels;
+                    RotatePixelData(destinationPixels, tempBitmap.PixelWidth, tempBitmap.PixelHeight, sourcePixels, item.Orientation);
                     
                     // The last two arguments are the orientation (0, since the pixels are already
                     // rotated) and the JPEG quality, 80.
@@ -535,12 +533,12 @@ namespace PhotoBeamer
                 // Clockwise: source (row i, column j) goes to dest index j*sourceHeight +
                 // (sourceHeight-1-i). For 3x2, row 0 fills 1, 3, 5. The row step of -(3*2+1) takes
                 // position 7 to 0, and row 1 fills 0, 2, 4.
-                int sourcArrayPos = 0;
+                int sourceArrayPos = 0;
                 for (int i = 0; i < sourceHeight; i++)
                 {
                     for (int j = 0; j < sourceWidth; j++)
                     {
-                        destPixels[destArrayPos] = sourcePixels[sourcArrayPos++];
+                        destPixels[destArrayPos] = sourcePixels[sourceArrayPos++];
                         destArrayPos += sourceHeight;
                     }
                     // Move to next row of pixels in source bitmap
@@ -551,12 +549,12 @@ namespace PhotoBeamer
             {
                 // Iterate source pixels backwards
                 int destArrayPos = (sourceWidth) * (sourceHeight) - 1;
-                int sourcArrayPos = 0;
+                int sourceArrayPos = 0;
                 for (int i = 0; i < sourceHeight; i++)
                 {
                     for (int j = 0; j < sourceWidth; j++)
                     {
-                        destPixels[destArrayPos--] = sourcePixels[sourcArrayPos++];
+                        destPixels[destArrayPos--] = sourcePixels[sourceArrayPos++];
                     }
                 }
             }
@@ -566,12 +564,12 @@ namespace PhotoBeamer
                 // Counter-clockwise: source (i, j) goes to (sourceWidth-1-j)*sourceHeight + i. For
                 // 3x2, row 0 fills 4, 2, 0. Position -2 plus 7 gives 5, and row 1 fills 5, 3, 1.
                 int destArrayPos = (sourceWidth - 1) * sourceHeight;
-                int sourcArrayPos = 0;
+                int sourceArrayPos = 0;
                 for (int i = 0; i < sourceHeight; i++)
                 {
                     for (int j = 0; j < sourceWidth; j++)
                     {
-                        destPixels[destArrayPos] = sourcePixels[sourcArrayPos++];
+                        destPixels[destArrayPos] = sourcePixels[sourceArrayPos++];
                         destArrayPos -= sourceHeight;
                     }
                     // Move to next row
@@ -582,12 +580,12 @@ namespace PhotoBeamer
             else
             {
                 int destArrayPos = 0;
-                int sourcArrayPos = 0;
+                int sourceArrayPos = 0;
                 for (int i = 0; i < sourceHeight; i++)
                 {
                     for (int j = 0; j < sourceWidth; j++)
                     {
-                        destPixels[destArrayPos] = sourcePixels[sourcArrayPos++];
+                        destPixels[destArrayPos] = sourcePixels[sourceArrayPos++];
                         destArrayPos++;
                     }
                 }

@@ -403,39 +403,39 @@ namespace PhotoBeamer.Views.ImageBrowser {
 
             if (angle == 90) {
                 // 90 deg rotation
-                int sourceBitmapSize = sourceHeight - 1;
+                int dpos = sourceHeight - 1;
                 int spos = 0;
                 for (int y = 0; y < sourceHeight; y++) {
                     for (int x = 0; x < sourceWidth; x++) {
-                        destPixels[sourceBitmapSize] = sourcePixels[spos];
+                        destPixels[dpos] = sourcePixels[spos];
                         spos++;
-                        sourceBitmapSize += sourceHeight;
+                        dpos += sourceHeight;
                     }
-                    sourceBitmapSize -= (sourceWidth * sourceHeight) + 1;
+                    dpos -= (sourceWidth * sourceHeight) + 1;
                 }
             } else if (angle == 180) {
                 // 180 deg rotation
-                int sourceBitmapSize = (sourceWidth * sourceHeight) - 1;
+                int dpos = (sourceWidth * sourceHeight) - 1;
                 int spos = 0;
                 for (int y = 0; y < sourceHeight; y++) {
                     for (int x = 0; x < sourceWidth; x++) {
-                        destPixels[sourceBitmapSize] = sourcePixels[spos];
+                        destPixels[dpos] = sourcePixels[spos];
                         spos++;
-                        sourceBitmapSize--;
+                        dpos--;
                     }
                 }
             }
             else if (angle == 270) {
                 // 270 deg rotation
-                int sourceBitmapSize = (sourceWidth - 1) * sourceHeight;
+                int dpos = (sourceWidth - 1) * sourceHeight;
                 int spos = 0;
                 for (int y = 0; y < sourceHeight; y++) {
                     for (int x = 0; x < sourceWidth; x++) {
-                        destPixels[sourceBitmapSize] = sourcePixels[spos];
+                        destPixels[dpos] = sourcePixels[spos];
                         spos++;
-                        sourceBitmapSize -= sourceHeight;
+                        dpos -= sourceHeight;
                     }
-                    sourceBitmapSize += (sourceWidth * sourceHeight) + 1;
+                    dpos += (sourceWidth * sourceHeight) + 1;
                 }
             } else {
                 // 0 deg rotation
