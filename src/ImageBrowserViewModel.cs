@@ -15,13 +15,13 @@ namespace PhotoBeamer
         /// <summary>
         /// The previous and next slots sit one 480-pixel width off each side of the current slot.
         /// </summary>
-        private Thickness m_NextImageMargin = new Thickness(c_NextImageLeftMargin, c_TopMargin, 0.0, c_BottomMargin);
+        private Thickness m_NextImageMargin = new Thickness(c_NextImageLeftMargin, c_TopMargin, c_RightMargin, c_BottomMargin);
 		public Thickness NextImageMargin { get { return m_NextImageMargin; } }
 
-        private Thickness m_PreviousImageMargin = new Thickness(c_PrevImageLeftMargin, c_TopMargin, 0.0, c_BottomMargin);
+        private Thickness m_PreviousImageMargin = new Thickness(c_PrevImageLeftMargin, c_TopMargin, c_RightMargin, c_BottomMargin);
         public Thickness PreviousImageMargin { get { return m_PreviousImageMargin; } }
 
-        private Thickness m_CurrentImageMargin = new Thickness(0.0, c_TopMargin, 0.0, c_BottomMargin);
+        private Thickness m_CurrentImageMargin = new Thickness(0.0, c_TopMargin, c_RightMargin, c_BottomMargin);
         public Thickness CurrentImageMargin { get { return m_CurrentImageMargin; } }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -102,15 +102,11 @@ namespace PhotoBeamer
 
 		public void initialize()
 		{
-			m_ViewerBackend = (((App)Application.Current).ViewerBackend);
+			m_ViewerBackend = ((App)Application.Current).ViewerBackend;
 
-		 	Image imageA = new Image();
-            Image imageB = new Image();
-            Image imageC = new Image();
-            
-            m_ItemB = new ImageItem(imageB);
-            m_ItemA = new ImageItem(imageC);
-            m_ItemC = new ImageItem(imageA);
+            m_ItemA = new ImageItem(new Image());
+            m_ItemB = new ImageItem(new Image());
+            m_ItemC = new ImageItem(new Image());
 
             m_BitmapProvider.BitmapDecoded += new BitmapEventHandler(BitmapDecoded);
             m_BitmapProvider.BitmapNotAvailable += new BitmapEventHandler(BitmapNotAvailable);
