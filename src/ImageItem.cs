@@ -375,8 +375,7 @@ namespace PhotoBeamer
 
                 if (tag == 0x0112 && format == 3 && components == 1)        //orientation
                 {
-                    ExifOrientation return_value = (ExifOrientation)value;
-                    return return_value;
+                    return (ExifOrientation)value;
                 }
             }
             return ExifOrientation.Undefined;

@@ -50,8 +50,7 @@ namespace PhotoBeamer
         public async Task<AccountCredentials> GetAccountAsync(String api_definition)
         {
             String response =  await ServerConnection.httpRequestAsync(ROOT_URL + "api/accounts", "POST", new JsonObject().ToString());
-            String accountId = response;
-            AccountCredentials creds = new AccountCredentials(accountId);
+            AccountCredentials creds = new AccountCredentials(response);
             creds.GenerateNewImageEncryptionSecret();
             creds.SaveToStorage();
             return creds;                       
@@ -99,8 +98,7 @@ namespace PhotoBeamer
             jsonObject.Add("imageIds", imageIds);
             var response = await ServerConnection.httpRequestAsync(ROOT_URL + url, "POST", jsonObject.ToString(), accountCredentials.Token, nonce, signature);
             JsonObject json = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(response);
-            var id = (string)json["id"];
-            return id;
+            return (string)json["id"];
         }
 
         private String[] ImageListToIdStringArray(List<ImageItem> imageItems)
@@ -121,7 +119,7 @@ namespace PhotoBeamer
             String nonce = accountCredentials.GenerateNonce();
             String signature = accountCredentials.GenerateSignatureFromString(ROOT_URL + url, nonce);
             String[] imageIds = ImageListToIdStringArray(imageItems);
-            var response = await ServerConnection.httpRequestAsync(ROOT_URL + url, "POST", SimpleJson.SimpleJson.SerializeObject(imageIds), accountCredentials.Token, nonce, signature);
+            await ServerConnection.httpRequestAsync(ROOT_URL + url, "POST", SimpleJson.SimpleJson.SerializeObject(imageIds), accountCredentials.Token, nonce, signature);
         }
 
         public async Task<String> CreateSessionAsync(AccountCredentials accountCredentials, String momentId)
@@ -133,8 +131,7 @@ namespace PhotoBeamer
             jsonObject.Add("momentId", momentId);
             var response = await ServerConnection.httpRequestAsync(ROOT_URL + url, "POST", jsonObject.ToString(), accountCredentials.Token, nonce, signature);
             JsonObject json = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(response);
-            String id = (string)json["id"];
-            return id;
+            return (string)json["id"];
         }
 
         public async Task GrantSessionAsync(AccountCredentials accountCredentials, String sessionId, String clientId, bool encrypt)
@@ -154,9 +151,7 @@ namespace PhotoBeamer
             String url = "api/accounts/" + accountCredentials.AccountID + "/sessions/" + sessionId;
             String nonce = accountCredentials.GenerateNonce();
             String signature = accountCredentials.GenerateSignatureFromString(ROOT_URL + url, nonce);
-            JsonObject jsonObject = new JsonObject();
-            var jsonData = await ServerConnection.httpRequestAsync(ROOT_URL + url, "GET", null, accountCredentials.Token, nonce, signature);
-            return jsonData;
+            return await ServerConnection.httpRequestAsync(ROOT_URL + url, "GET", null, accountCredentials.Token, nonce, signature);
         }
 
         public async Task DeleteSessionAsync(AccountCredentials accountCredentials, String sessionId)
@@ -179,11 +174,10 @@ namespace PhotoBeamer
             String nonce = accountCredentials.GenerateNonce();
             String signature = accountCredentials.GenerateSignatureFromString(ROOT_URL + url, nonce);
             var response = await ServerConnection.httpRequestAsync(ROOT_URL + url, "PUT", GenerateSynchronizeData(imageList), accountCredentials.Token, nonce, signature);
-            var responseString = (string)response;
 
             // See if anything in here is already on the server. In that case we
             // give the ID to that image.
-            var syncData = ParseSyncData(responseString);
+            var syncData = ParseSyncData(response);
             foreach (ImageItem imageItem in imageList)
             {
                 if (syncData.ContainsKey(imageItem.Checksum))
@@ -208,10 +202,9 @@ namespace PhotoBeamer
                 String nonce = accountCredentials.GenerateNonce();
                 String signature = accountCredentials.GenerateSignatureFromString(ROOT_URL + url, nonce);
                 var response = await ServerConnection.httpRequestAsync(ROOT_URL + url, "POST", GenerateCreateImagesData(missingIDs), accountCredentials.Token, nonce, signature);
-                var responseString = (string)response;
 
                 // We now need to parse the response to get ids of the created.
-                Dictionary<String, String> imageIds = ParseCreateImageData(responseString);
+                Dictionary<String, String> imageIds = ParseCreateImageData(response);
                 foreach (ImageItem imageItem in imageList)
                 {
                     if (imageIds.ContainsKey(imageItem.Checksum))
@@ -244,8 +237,7 @@ namespace PhotoBeamer
                     using (CryptoStream cs = new CryptoStream(ciphertextmemStream, encryptor, CryptoStreamMode.Write)) {
                         cs.Write(data, 0, data.Length);
                         cs.FlushFinalBlock();
-                        byte[] encryptedData = ciphertextmemStream.ToArray();
-                        data = encryptedData;
+                        data = ciphertextmemStream.ToArray();
                     }
                 }
                 
@@ -269,8 +261,7 @@ namespace PhotoBeamer
             }
             if (cancellationToken.IsCancellationRequested) { return UploadResult.IMAGE_UPLOAD_INTERRUPTED; }
 
-            string uploadedcheck = response;
-			if (uploadedcheck == null){return UploadResult.IMAGE_UPLOAD_FAILED;}
+			if (response == null){return UploadResult.IMAGE_UPLOAD_FAILED;}
             return UploadResult.IMAGE_UPLOADED_OK;
         }
 

@@ -259,8 +259,6 @@ namespace PhotoBeamer
 
             var addedAsNewURLsToMoment = new List<ImageItem>();
             foreach (var imageItem in imageItems) {
-                var checksum = imageItem.Checksum;
-                var imageID = this.ImageIDFor(imageItem);
                 var highestResolution = this.HighestResolutionOnServerFor(imageItem);
                 // An item qualifies only if it is not yet in the moment and has a nonzero
                 // resolution on the server. While the moment was empty at the start, it must also
@@ -295,7 +293,6 @@ namespace PhotoBeamer
             var stopwatch = new Stopwatch();
             foreach (var imageItem in imageItems) {
                 var checksum = imageItem.Checksum;
-                var imageID = this.ImageIDFor(imageItem);
                 var imageData = imageDatas[imageItem];
                 var uploadResult = UploadResult.IMAGE_UPLOADED_OK;
                 try {

@@ -365,7 +365,6 @@ namespace PhotoBeamer
             // length, delimiter. For example, a heartbeat plus a disconnect becomes D3D2::D1D0,
             // where D is MESSAGE_DELIMITER.
             bool multiple = packetList.Count > 1;
-            s = "";
             foreach (Packet packet in packetList)
             {
                 string type;
@@ -393,7 +392,7 @@ namespace PhotoBeamer
                 s = s + type;
             }
 
-            var response = await m_HttpRequestAsync(m_XhrPollingUrl, "POST", s, null, null, null, CancellationToken.None, CONST_DEBUGPRINTS);
+            await m_HttpRequestAsync(m_XhrPollingUrl, "POST", s, null, null, null, CancellationToken.None, CONST_DEBUGPRINTS);
         }
 
         /// <summary>

@@ -373,8 +373,7 @@ namespace PhotoBeamer.Views.ImageViewer
         {
             List<ImageItem> list = MakeCenteredList(pictureCollection, index, numberOfImages);
             SynchronizeRequest.Properties properties = new SynchronizeRequest.Properties(priority, boundingWidth, boundingHeight, addToMoment, cancellable);
-            SynchronizeRequest request = new SynchronizeRequest(properties, list);
-            return request;
+            return new SynchronizeRequest(properties, list);
         }
 
         // utility method for private SynchronizeRequest MakeSyncronizeRequest
@@ -470,8 +469,7 @@ namespace PhotoBeamer.Views.ImageViewer
                 size = m_ImageServerConnection.HighestResolutionOnServerFor(imageItem);
                 if (m_ImageServerConnection.IsImageIncludedInMoment(imageItem))
                 {
-                    string ID = m_ImageServerConnection.ImageIDFor(imageItem);
-                    return ID;
+                    return m_ImageServerConnection.ImageIDFor(imageItem);
                 }
                 else
                 {
