@@ -166,9 +166,9 @@ namespace PhotoBeamer
 	        UpdateImages();
 		}
 
-        public async Task<bool> StartSession(String sessionId)
+        public async Task<bool> StartSession(String qrCode)
         {
-            if (await m_ViewerBackend.StartSession(sessionId))
+            if (await m_ViewerBackend.StartSession(qrCode))
             {
                 // Direction.NONE with the current index tells the viewer which picture to show at
                 // session start.

@@ -61,7 +61,7 @@ namespace PhotoBeamer
         /// <summary>
         /// Starts a viewer session from the scanned code's text and reports whether it succeeded.
         /// </summary>
-        Task<bool> StartSession(String data);
+        Task<bool> StartSession(String qrCode);
         Task DeleteAccountAsync();
 
         /// <summary>

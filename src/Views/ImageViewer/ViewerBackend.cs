@@ -253,14 +253,14 @@ namespace PhotoBeamer.Views.ImageViewer
             }
         }
 
-        public async Task<bool> StartSession(string data)
+        public async Task<bool> StartSession(string qrCode)
         {
             if (m_ImageServerConnection == null)
             {
                 ReInitialize();
             }
 
-            if (await m_ImageServerConnection.GrantSessionAsync(data, m_encryptImages))
+            if (await m_ImageServerConnection.GrantSessionAsync(qrCode, m_encryptImages))
             {
                 // Runs without being awaited, so the node connect starts before the client size is
                 // known and uploads keep the current m_screenUploadSize until it arrives.
