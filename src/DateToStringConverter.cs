@@ -29,11 +29,11 @@ namespace PhotoBeamer
             {
                 // 5-6: month, 0-3: year
                 // only month and year are used
-                string strSubString = strValueToConvert.Substring(5, 2);
-                string strSubString2 = strValueToConvert.Substring(0, 4);
+                string strMonth = strValueToConvert.Substring(5, 2);
+                string strYear = strValueToConvert.Substring(0, 4);
 
-                Int32 iYear = Int32.Parse(strSubString2);
-                Int32 iMonth = Int32.Parse(strSubString);
+                Int32 iYear = Int32.Parse(strYear);
+                Int32 iMonth = Int32.Parse(strMonth);
 
                 // The day is fixed at 1, so only year and month are checked. "2014-02-25" becomes
                 // 1 February 2014.

@@ -101,7 +101,7 @@ namespace PhotoBeamer
             // Set page to change within UI thread
             Deployment.Current.Dispatcher.BeginInvoke(delegate
             {
-                ((Frame) ((App) Application.Current).RootFrame).Navigate(new Uri(url, UriKind.Relative));
+                ((App) Application.Current).RootFrame.Navigate(new Uri(url, UriKind.Relative));
             });
         }
     }
